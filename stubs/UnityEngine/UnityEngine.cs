@@ -38,6 +38,7 @@ namespace UnityEngine
             obj._alive = false;
             Live.Remove(obj);
             var go = obj as GameObject;
+            // obj is already marked destroyed, so the engine's == would call it null here.
             if ((object)go != null)
                 foreach (var o in Live.ToArray())
                 {
