@@ -460,7 +460,7 @@ namespace GarsaVik.CorpseRunHelper
                 _style = new GUIStyle(GUI.skin.label) { fontSize = 14, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
                 _style.normal.textColor = Color.white;
             }
-            bool ita = Plugin.ItalianPublic();
+            bool ita = Plugin.IsItalian();
             foreach (var f in _fx.Values)
             {
                 if (!f.Root) continue;

@@ -57,7 +57,7 @@ namespace GarsaVik.CorpseRunHelper
             if (data != null) data[key] = value;
         }
 
-        internal static bool ItalianPublic()
+        internal static bool IsItalian()
         {
             if (_tLocalization == null)
             {
